@@ -50,13 +50,13 @@ namespace EvangelionUnit02Mercenary
 
         private static void LoadMaterialsWithReplacedShader(string shaderPath, params string[] materialPaths)
         {
-            Shader txtrcShader = Addressables.LoadAssetAsync<Shader>(shaderPath).WaitForCompletion();
+            Shader shader = Addressables.LoadAssetAsync<Shader>(shaderPath).WaitForCompletion();
             foreach (var materialPath in materialPaths)
             {
                 Material mat = assetBundle.LoadAsset<Material>(materialPath);
                 // The material is given the game's shader loaded at run time, because the bundled
                 // material does not carry a shader the game can render.
-                mat.shader = txtrcShader;
+                mat.shader = shader;
                 // Keeping the material in a static list holds a reference to it for as long as the
                 // plugin lives.
                 materialsWithRoRShader.Add(mat);
